@@ -387,6 +387,7 @@ namespace FileAssociation
                 switch (aliasName)
                 {
                     case "tif":
+                    case "tiff":
                         aliasName = "tiff";
                         break;
 
