@@ -435,6 +435,7 @@ namespace FileAssociation
                 if (rk == null)
                     continue;
 
+                RegistryKey rkParent = rk;
                 try
                 {
                     // rk now points at shell\open, so "command" is created below it.
@@ -449,9 +450,11 @@ namespace FileAssociation
                     rk = rk.OpenSubKey(@"shell\open", true);
 
                 }
+                rkParent.Close();
 
                 // This text appears in the context menu; &O makes O its access key.
                 rk.SetValue("", "Mview21で開く(&O)");
+                rkParent = rk;
                 try
                 {
                     rk = rk.CreateSubKey(
@@ -465,6 +468,7 @@ namespace FileAssociation
                     rk = rk.OpenSubKey("command", true);
 
                 }
+                rkParent.Close();
                 rk.SetValue("", regOpenData);
                 rk.Close();
 
