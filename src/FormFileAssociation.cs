@@ -499,27 +499,27 @@ namespace FileAssociation
         /// </summary>
         private void SetExtentionsRegistry()
         {
-            string regKeyName;
+            string aliasName;
             foreach (string ext in extList)
             {
-                regKeyName = ext;
-                switch (regKeyName)
+                aliasName = ext;
+                switch (aliasName)
                 {
                     case "tif":
                     case "tiff":
-                        regKeyName = "tiff";
+                        aliasName = "tiff";
                         break;
 
                     case "jp2":
                     case "j2k":
                     case "jpc":
                     case "j2c":
-                        regKeyName = "jpeg2000";
+                        aliasName = "jpeg2000";
                         break;
 
                     case "jpg":
                     case "jpeg":
-                        regKeyName = "jpg";
+                        aliasName = "jpg";
                         break;
 
                     default:
@@ -529,8 +529,8 @@ namespace FileAssociation
 
                 // Builds the designer control name, e.g. "jpeg" gives "chkJPG", "j2c" gives
                 // "chkJPEG2000", and "bmp" keeps its own name to give "chkBMP".
-                string chkPrefix = "chk" + regKeyName.ToUpper();
-                string regOpenData = "." + ext;
+                string chkName = "chk" + aliasName.ToUpper();
+                string extKeyName = "." + ext;
                 // A failure on one extension is swallowed so the remaining extensions are still
                 // processed.
                 try
@@ -538,12 +538,12 @@ namespace FileAssociation
                     RegistryKey rk;
                     try
                     {
-                        rk = Registry.ClassesRoot.CreateSubKey(regOpenData);
+                        rk = Registry.ClassesRoot.CreateSubKey(extKeyName);
                     }
                     catch (Exception ex)
                     {
                         //例外の際には指定を上書きにして再オープン
-                        rk = Registry.ClassesRoot.OpenSubKey(regOpenData, true);
+                        rk = Registry.ClassesRoot.OpenSubKey(extKeyName, true);
                     }
 
                     // If there is no default value, the cast yields null, which is then treated as
@@ -564,7 +564,7 @@ namespace FileAssociation
                     }
 
                     //画像フォーマットのチェックボックスが存在しない時は次の拡張子へ
-                    CheckBox chk = ((System.Windows.Forms.CheckBox)this.Controls[chkPrefix]);
+                    CheckBox chk = (CheckBox)this.Controls[chkName];
                     if (chk == null)
                         continue;
 
