@@ -424,13 +424,13 @@ namespace FileAssociation
                 }
 
 
-                int iIconpage = 0;
+                int iconIndex = 0;
 
                 // One ProgID per extension, e.g. "Mview21Netjpg".
                 string subKeyName = "Mview21Net" + ext;
                 RegistryKey rk = Registry.ClassesRoot.OpenSubKey(subKeyName);
                 if (rk == null)
-                    rk = Registry.ClassesRoot.CreateSubKey("Mview21Net" + ext);
+                    rk = Registry.ClassesRoot.CreateSubKey(subKeyName);
 
                 if (rk == null)
                     continue;
@@ -489,7 +489,7 @@ namespace FileAssociation
                 }
 
                 // The DefaultIcon value is "file,index"; index 0 is the first icon in the file.
-                rkDefIcon.SetValue("", iconFilePath + "," + iIconpage.ToString());
+                rkDefIcon.SetValue("", iconFilePath + "," + iconIndex.ToString());
                 rkDefIcon.Close();
             }
         }
